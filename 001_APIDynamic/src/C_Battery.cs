@@ -21,10 +21,8 @@ using System.Linq;
 
 using CS_CommonAPI;
 using CS_CommonAPI.Manager;
-using CS_CommonAPI.ExtensionMethod;
 using NamedPipeClientLib;
 using Microsoft.Win32;
-using Platform_Independence;
 using System.Management;
 
 using PelravelClientService;
@@ -281,7 +279,7 @@ namespace API_Dynamic
             try
             {
                 bool bReadSuccess = false;
-                string statisticalDate = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalDate", out bReadSuccess);
+                string statisticalDate = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalDate", out bReadSuccess);
 
                 if (!bReadSuccess)
                 {
@@ -289,7 +287,7 @@ namespace API_Dynamic
                     // 0–3, month at 5–6, day at 8–9. The separator characters themselves are never
                     // read.
                     statisticalDate = DateTime.Now.ToString("yyyy/MM/dd");
-                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalDate", statisticalDate))
+                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalDate", statisticalDate))
                     {
                         // If the default date cannot be written, nothing is reported this run.
                         return;
@@ -299,12 +297,12 @@ namespace API_Dynamic
                 // Cleared again because the out parameter of the next read decides on its own
                 // whether the count exists.
                 bReadSuccess = false;
-                string statisticalCount = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalCount", out bReadSuccess);
+                string statisticalCount = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalCount", out bReadSuccess);
 
                 if (!bReadSuccess)
                 {
                     statisticalCount = "0";
-                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalCount", statisticalCount))
+                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalCount", statisticalCount))
                     {
                         return;
                     }
@@ -333,8 +331,8 @@ namespace API_Dynamic
                 // window restarts today.
                 if (DateTime.Compare(dtToday, dtStatisticalDate.AddDays(30)) > 0)
                 {
-                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalDate", dtToday.ToString("yyyy/MM/dd"));
-                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalCount", "0");
+                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalDate", dtToday.ToString("yyyy/MM/dd"));
+                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalCount", "0");
                 }
                 else
                 {
@@ -359,24 +357,24 @@ namespace API_Dynamic
             {
                 bool bReadSuccess = false;
                 // Shared StatisticalDate value, the same one used by the battery-mode counter.
-                string statisticalDate = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalDate", out bReadSuccess);
+                string statisticalDate = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalDate", out bReadSuccess);
 
                 if (!bReadSuccess)
                 {
                     statisticalDate = DateTime.Now.ToString("yyyy/MM/dd");
-                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalDate", statisticalDate))
+                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalDate", statisticalDate))
                     {
                         return;
                     }
                 }
 
                 bReadSuccess = false;
-                string submenuClickCount = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "SubmenuClickCount", out bReadSuccess);
+                string submenuClickCount = NativeNamedPipeClient.ReadRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "SubmenuClickCount", out bReadSuccess);
 
                 if (!bReadSuccess)
                 {
                     submenuClickCount = "0";
-                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "SubmenuClickCount", submenuClickCount))
+                    if (!NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "SubmenuClickCount", submenuClickCount))
                     {
                         return;
                     }
@@ -400,8 +398,8 @@ namespace API_Dynamic
                 // Past 30 days: reset the shared date to today and clear only this counter.
                 if (DateTime.Compare(dtToday, dtStatisticalDate.AddDays(30)) > 0)
                 {
-                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalDate", dtToday.ToString("yyyy/MM/dd"));
-                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "SubmenuClickCount", "0");
+                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalDate", dtToday.ToString("yyyy/MM/dd"));
+                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "SubmenuClickCount", "0");
                 }
                 else
                 {
@@ -468,7 +466,7 @@ namespace API_Dynamic
                 // sent again on a later run.
                 if (retByte.Length == 1 && retByte[0] == 0x01)
                 {
-                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalCount", "0");
+                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalCount", "0");
                 }
             }
             catch (Exception)
@@ -506,8 +504,8 @@ namespace API_Dynamic
                 {
                     // Moving the shared date to today also restarts the battery-mode counter's
                     // 30-day window.
-                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "StatisticalDate", DateTime.Now.ToString("yyyy/MM/dd"));
-                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.LM, sBatteryModeKeyName_LM, "SubmenuClickCount", "0");
+                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "StatisticalDate", DateTime.Now.ToString("yyyy/MM/dd"));
+                    NativeNamedPipeClient.WriteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM, "SubmenuClickCount", "0");
                 }
             }
             catch (Exception)
@@ -683,6 +681,9 @@ namespace API_Dynamic
                 }
 
                 writeLog(string.Format("DataCenter.PlatformInfo.UI_Platform={0}, start ProcessTimer().", DataCenter.PlatformInfo.UI_Platform));
+
+                // Counts the passes, which GetTimeTicks answers.
+                CurCounts++;
 
                 writeLog("BatteryMode=\"" + BatteryMode + "\" ; AIChargerEnableDate=\"" + AIChargerEnableDate + "\" ; DaysForAnalysisData=\"" + DaysForAnalysisData + "\"");
 

@@ -671,7 +671,7 @@ namespace InfoToast
                 {
                     // This write goes through the named-pipe client, not this class's own
                     // WriteRegistry, and stores the mode word itself as the value.
-                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", sArg);
+                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", sArg);
                     WriteLog("InfoToast", "Log", "ToastActivated", "User click yes button. Change ToastAICharger to the suggested mode : " + sArg);
                     // Showing the next toast from inside this handler reruns the string-update
                     // method, which sets sActionArgument to the same word again.
@@ -679,13 +679,13 @@ namespace InfoToast
                 }                
                 else if (sArg == "balanced")
                 {
-                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", sArg);
+                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", sArg);
                     WriteLog("InfoToast", "Log", "ToastActivated", "User click yes button. Change ToastAICharger to the suggested mode : " + sArg);
                     ShowAIChargerToastGotIt_PELRAVELCenterPro(BatteryModeNumber.Balanced);
                 }
                 else if (sArg == "battery")
                 {
-                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", sArg);
+                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", sArg);
                     WriteLog("InfoToast", "Log", "ToastActivated", "User click yes button. Change ToastAICharger to the suggested mode : " + sArg);
                     ShowAIChargerToastGotIt_PELRAVELCenterPro(BatteryModeNumber.Battery);
                 }
@@ -693,14 +693,14 @@ namespace InfoToast
                 {
                     // The decline button on the suggestion toast and the only button on the got-it
                     // toast end the exchange with the same close value.
-                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "close_toast");
+                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "close_toast");
                     WriteLog("InfoToast", "Log", "ToastActivated", "User click no/gotit button. Change ToastAICharger to close_toast to close application");
                 }
                 else if (sArg == "")
                 {
                     // Written only for an exactly empty argument; this is the single answer that
                     // does not close the exchange or set a mode.
-                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "pelravel-bc");
+                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "pelravel-bc");
                     WriteLog("InfoToast", "Log", "ToastActivated", "User click toast UI. Change ToastAICharger to pelravel-bc to show UI");
                 }
 
@@ -723,7 +723,7 @@ namespace InfoToast
                 // writes nothing; the next dismissal finds it true and writes close_toast.
                 if (bAIChargerToastInQueueBox)
                 {
-                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "close_toast");
+                    NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "close_toast");
                     WriteLog("InfoToast", "Log", "ToastAIChargerDismissed", "User click right-top cancel button. Change ToastAICharger to close_toast to close application");
                 }
                 else
@@ -745,7 +745,7 @@ namespace InfoToast
         {
             try
             {
-                NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "close_toast");
+                NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "close_toast");
                 WriteLog("InfoToast", "Log", "ToastGotItDismissed", "User click right-top cancel button. Change ToastAICharger to close_toast to close application");
             }
             catch (Exception ex)
