@@ -3,10 +3,20 @@
  * ManagementEventWatcher throws NotImplementedException. The watcher takes Hive, KeyPath and
  * ValueName from a RegistryValueChangeEvent query and raises EventArrived on a background thread
  * each time that value changes, found by reading it every 200 ms.
+ * Mono keeps HKLM in files, one values.xml a key under MONO_REGISTRY_PATH, and a process keeps its
+ * own copy of a key while any handle on it is open, so a write by another process would not be
+ * seen. The watcher therefore also reads the key's file, and copies each value that another
+ * process changed there into this process's registry. Mono drops its copy of a key for every
+ * handle on it when one of them is closed, which breaks the handles other threads still use, so
+ * the watcher's handle is never closed.
  */
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using Microsoft.Win32;
 
 namespace System.Management
@@ -33,6 +43,7 @@ namespace System.Management
 
         private readonly string _keyPath;
         private readonly string _valueName;
+        private readonly string _storeFile;
         private volatile bool _running;
 
         public ManagementEventWatcher(WqlEventQuery query)
@@ -44,18 +55,22 @@ namespace System.Management
             // WQL doubles each backslash inside a string literal.
             _keyPath = Regex.Match(query.QueryString, @"KeyPath\s*=\s*'([^']*)'").Groups[1].Value.Replace(@"\\", @"\");
             _valueName = Regex.Match(query.QueryString, @"ValueName\s*=\s*'([^']*)'").Groups[1].Value;
+            _storeFile = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine", _keyPath.ToLowerInvariant().Replace('\\', '/'), "values.xml");
         }
 
         public void Start()
         {
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(_keyPath);
             _running = true;
-            string sLast = ReadValue();
+            string sLast = key.GetValue(_valueName)?.ToString();
+            Dictionary<string, XmlElement> lastStored = ReadStoredValues() ?? new Dictionary<string, XmlElement>();
             new Thread(() =>
             {
                 while (_running)
                 {
                     Thread.Sleep(200);
-                    string sNow = ReadValue();
+                    lastStored = ImportStoredChanges(key, lastStored);
+                    string sNow = key.GetValue(_valueName)?.ToString();
                     if (_running && sNow != sLast)
                     {
                         sLast = sNow;
@@ -75,12 +90,54 @@ namespace System.Management
             Stop();
         }
 
-        private string ReadValue()
+        /// <summary>
+        /// The key's values as stored in its file, by name; null while the file is missing or
+        /// being written.
+        /// </summary>
+        private Dictionary<string, XmlElement> ReadStoredValues()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(_keyPath))
+            try
             {
-                return key?.GetValue(_valueName)?.ToString();
+                XmlDocument doc = new XmlDocument();
+                doc.Load(_storeFile);
+                return doc.DocumentElement.ChildNodes.OfType<XmlElement>().ToDictionary(value => value.GetAttribute("name"));
             }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Copies each string or DWord value whose stored text changed since lastStored, and
+        /// differs from this process's, into this process's registry; a change that this process
+        /// stored itself is already there. Returns what is stored now.
+        /// </summary>
+        private Dictionary<string, XmlElement> ImportStoredChanges(RegistryKey key, Dictionary<string, XmlElement> lastStored)
+        {
+            Dictionary<string, XmlElement> stored = ReadStoredValues();
+            if (stored == null)
+            {
+                return lastStored;
+            }
+            foreach (XmlElement value in stored.Values)
+            {
+                string sName = value.GetAttribute("name");
+                if ((lastStored.TryGetValue(sName, out XmlElement last) && last.InnerText == value.InnerText) || key.GetValue(sName)?.ToString() == value.InnerText)
+                {
+                    continue;
+                }
+                if (value.GetAttribute("type") == "int")
+                {
+                    key.SetValue(sName, Int32.Parse(value.InnerText), RegistryValueKind.DWord);
+                }
+                else if (value.GetAttribute("type") == "string")
+                {
+                    key.SetValue(sName, value.InnerText, RegistryValueKind.String);
+                }
+            }
+
+            return stored;
         }
     }
 }

@@ -2,7 +2,8 @@
  * Stand-in for the client of the privileged service that the programs reach through a named pipe;
  * the service isn't here. Registry reads and writes go to this machine's registry, EC memory reads
  * and writes to bytes held in memory for the process (0 at start), and programs are started
- * directly.
+ * directly. Registry keys are left open, as the plug-in leaves its own: under Mono, closing one
+ * handle on a key breaks the handles on it that other threads still use.
  */
 using System;
 using System.Collections.Generic;
@@ -57,12 +58,9 @@ namespace NamedPipeClientLib
         /// </summary>
         public static string ReadRegistry(RegistryRoot root, string sKeyName, string sValueName, out bool bSuccess)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(sKeyName))
-            {
-                object oValue = key?.GetValue(sValueName);
-                bSuccess = oValue != null;
-                return oValue?.ToString();
-            }
+            object oValue = Registry.LocalMachine.OpenSubKey(sKeyName)?.GetValue(sValueName);
+            bSuccess = oValue != null;
+            return oValue?.ToString();
         }
 
         /// <summary>
@@ -72,11 +70,8 @@ namespace NamedPipeClientLib
         {
             try
             {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(sKeyName))
-                {
-                    key.SetValue(sValueName, sValue, RegistryValueKind.String);
-                    return true;
-                }
+                Registry.LocalMachine.CreateSubKey(sKeyName).SetValue(sValueName, sValue, RegistryValueKind.String);
+                return true;
             }
             catch (Exception)
             {
