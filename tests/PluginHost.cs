@@ -85,10 +85,11 @@ namespace Tests
         }
 
         /// <summary>
-        /// Waits until the plug-in's start-up writes are stored (Mono stores a changed key 3 s
-        /// later), so that another process's write isn't overwritten by them.
+        /// Waits until what the plug-in wrote, at start or since, is stored: Mono stores a changed
+        /// key 3 s after the change, and at exit only now and then. Until then another process
+        /// doesn't see the write, and its own write to the key would be overwritten.
         /// </summary>
-        public void WaitForStartupStored()
+        public void WaitUntilStored()
         {
             WaitForTimerPass();
             Thread.Sleep(3500);

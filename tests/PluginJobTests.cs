@@ -26,7 +26,7 @@ namespace Tests
             TestRegistry.Write(TestRegistry.BatteryKey, "ToastAICharger", "pelravel-bc");
 
             host.Start();
-            host.WaitForTimerPass();
+            host.WaitUntilStored();
             Assert.Equal(0, host.Finish());
 
             Assert.Contains("MainEntry -> 1007", host.Output);
@@ -78,6 +78,7 @@ namespace Tests
                 host.Start();
                 Assert.Equal("01", host.Send("CallBatteryCalibration"));
                 PluginHost.WaitFor(() => File.Exists(Path.Combine(host.Folder, "calibration.log")), "the calibration program");
+                host.WaitUntilStored();
                 host.Finish();
 
                 Assert.Equal(new[] { "1033" }, File.ReadAllLines(Path.Combine(host.Folder, "calibration.log")));
@@ -103,6 +104,7 @@ namespace Tests
             {
                 PluginHost host = new PluginHost();
                 host.Start();
+                host.WaitUntilStored();
                 host.Finish();
 
                 Assert.Equal(2, service.Received.Count);
@@ -125,7 +127,7 @@ namespace Tests
             {
                 PluginHost host = new PluginHost();
                 host.Start();
-                host.WaitForTimerPass();
+                host.WaitUntilStored();
                 host.Finish();
             }
             Assert.Equal("show_toast", TestRegistry.Read(TestRegistry.BatteryKey, "ToastAICharger"));
@@ -137,7 +139,7 @@ namespace Tests
             TestRegistry.Write(TestRegistry.NBKey, "AIChargerEnabledLongerThanThreshhold", "1");
             PluginHost host = new PluginHost();
             host.Start();
-            host.WaitForStartupStored();
+            host.WaitUntilStored();
             Assert.Equal(new[] { "ShowUI pelravel-bc:system_diagnosis" }, host.NotifierCalls());
             Assert.Equal("0", TestRegistry.Read(TestRegistry.NBKey, "AIChargerEnabledLongerThanThreshhold"));
 
@@ -153,7 +155,7 @@ namespace Tests
         {
             PluginHost host = new PluginHost();
             host.Start();
-            host.WaitForStartupStored();
+            host.WaitUntilStored();
 
             // Another answer is not the trigger.
             TestRegistry.Write(TestRegistry.BatteryKey, "ToastAICharger", "balanced");
@@ -180,7 +182,7 @@ namespace Tests
         {
             PluginHost host = new PluginHost();
             host.Start();
-            host.WaitForStartupStored();
+            host.WaitUntilStored();
 
             TestRegistry.Write(TestRegistry.BatteryKey, "AIChargerEnableDate", "2026/01/02");
             PluginHost.WaitFor(() => host.ReadLog().Contains("Reg_AIChargerEnableDate_EventWatcher_EventArrived,AIChargerEnableDate : 2026/01/02"), "the enable date");

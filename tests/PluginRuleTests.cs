@@ -50,6 +50,7 @@ namespace Tests
             {
                 PluginHost host = new PluginHost();
                 host.Start();
+                host.WaitUntilStored();
                 host.Finish();
                 Assert.Equal(iSent, service.Received.Count);
             }
@@ -71,7 +72,7 @@ namespace Tests
             {
                 PluginHost host = new PluginHost();
                 host.Start();
-                host.WaitForTimerPass();
+                host.WaitUntilStored();
                 host.Finish();
             }
             Assert.Equal("waiting", TestRegistry.Read(TestRegistry.BatteryKey, "ToastAICharger"));
