@@ -54,7 +54,7 @@ namespace Tests
         /// Starts the host and waits until MainEntry has answered and the perf thread has made its
         /// monitor (100 ms later).
         /// </summary>
-        public void Start(string sWmiMajorVersion = "2")
+        public void Start()
         {
             ProcessStartInfo startInfo = new ProcessStartInfo("mono", "'" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExampleHost.exe") + "' '" + Folder + "'")
             {
@@ -66,7 +66,6 @@ namespace Tests
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestRegistry.StorePath;
-            startInfo.EnvironmentVariables["WMIACPI_MAJOR_VERSION"] = sWmiMajorVersion;
             _process = Process.Start(startInfo);
             _process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); } };
             _process.ErrorDataReceived += (sender, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); } };
