@@ -1,9 +1,11 @@
 /*
  * Stand-in for the Windows toast platform (Windows.Data.Xml.Dom, Windows.UI.Notifications), which
  * isn't served for .NET Framework and doesn't run under Mono. A toast is shown on the console: its
- * texts, then each button's content and arguments. One line of standard input answers it: a
- * button's arguments activate that button, an empty line clicks the toast body (arguments ""),
- * and "dismiss" or the end of input dismisses it.
+ * texts, then each button's content and arguments. Lines of standard input answer it: a button's
+ * arguments activate that button, an empty line clicks the toast body (arguments ""), and either
+ * ends it. "dismiss" dismisses it and, as the platform keeps a dismissed toast in its notification
+ * queue, the toast stays: a later line may still activate it, or dismiss it again, which ends it.
+ * The end of input ends it with no further event.
  */
 using System;
 using System.Linq;
@@ -71,7 +73,7 @@ namespace Windows.UI.Notifications
         }
 
         /// <summary>
-        /// Prints the toast and waits for its answer on standard input. A line that is no button's
+        /// Prints the toast and waits for its answers on standard input. A line that is no button's
         /// arguments is asked again.
         /// </summary>
         public void Show(ToastNotification notification)
@@ -91,13 +93,23 @@ namespace Windows.UI.Notifications
                 Console.WriteLine("  [" + action.GetAttribute("content") + "] -> " + action.GetAttribute("arguments"));
             }
             Console.WriteLine("Answer with a button's arguments, an empty line for the toast body, or dismiss:");
+            bool bQueued = false;
             while (true)
             {
                 string sLine = Console.ReadLine();
-                if (sLine == null || sLine.Trim() == "dismiss")
+                if (sLine == null)
+                {
+                    return;
+                }
+                if (sLine.Trim() == "dismiss")
                 {
                     notification.Dismiss();
-                    return;
+                    if (bQueued)
+                    {
+                        return;
+                    }
+                    bQueued = true;
+                    continue;
                 }
                 if (sLine.Trim() == "" || actions.Any(action => action.GetAttribute("arguments") == sLine.Trim()))
                 {

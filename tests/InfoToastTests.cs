@@ -94,15 +94,15 @@ namespace Tests
         [Fact]
         public void SuggestionClosesOnItsSecondDismissalAndGotItOnItsFirst()
         {
-            Show(Toast.BatteryModeNumber.Balanced, new Answers("dismiss"));
-            Assert.Equal("waiting", TestRegistry.Read(ToastKey, "ToastAICharger"));
-            Show(Toast.BatteryModeNumber.Balanced, new Answers("dismiss"));
+            Answers answers = new Answers("dismiss", "dismiss");
+            Show(Toast.BatteryModeNumber.Balanced, answers);
+            Assert.Equal(new[] { "waiting", "waiting" }, answers.ValuesAsked);
             Assert.Equal("close_toast", TestRegistry.Read(ToastKey, "ToastAICharger"));
 
-            Answers answers = new Answers("battery", "dismiss");
+            TestRegistry.Write(ToastKey, "ToastAICharger", "waiting");
+            answers = new Answers("battery", "dismiss");
             Show(Toast.BatteryModeNumber.Battery, answers);
-            Assert.Equal("battery", answers.ValuesAsked[1]);
-            Assert.Equal("close_toast", TestRegistry.Read(ToastKey, "ToastAICharger"));
+            Assert.Equal(new[] { "waiting", "battery", "close_toast" }, answers.ValuesAsked);
         }
 
         [Theory]

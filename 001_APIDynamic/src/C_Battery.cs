@@ -706,9 +706,9 @@ namespace API_Dynamic
                         // While the condition holds, "show_toast" is written again on every
                         // eight-hour pass. The ToastAICharger handler ignores this value because
                         // it acts only on the one value it checks for.
-                        writeLog("More than {DaysForAnalysisData} days");
+                        writeLog($"More than {DaysForAnalysisData} days");
 
-                        PluginClass.WriteLog("API_NB_Battery", "Log", MethodBase.GetCurrentMethod().Name, "More than {DaysForAnalysisData} days");
+                        PluginClass.WriteLog("API_NB_Battery", "Log", MethodBase.GetCurrentMethod().Name, $"More than {DaysForAnalysisData} days");
                         PluginClass.WriteLog("API_NB_Battery", "Log", MethodBase.GetCurrentMethod().Name, "AIChargerEnableDate : " + AIChargerEnableDate);
 
                         // update UI
@@ -717,7 +717,7 @@ namespace API_Dynamic
                     }
                     else
                     {
-                        writeLog("No more than {DaysForAnalysisData} days");
+                        writeLog($"No more than {DaysForAnalysisData} days");
                     }
                 }
 
