@@ -139,6 +139,24 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Runs a host with BatteryMode, an AIChargerEnableDate iDaysAgo days back and, when asked,
+        /// a DCv2 process, and reads ToastAICharger once the host's writes are stored.
+        /// </summary>
+        public static string ToastAfterAIPeriod(int iBatteryMode, int iDaysAgo, bool bDcv2Running)
+        {
+            TestRegistry.Write(TestRegistry.BatteryKey, "BatteryMode", iBatteryMode);
+            TestRegistry.Write(TestRegistry.BatteryKey, "AIChargerEnableDate", DateTime.Today.AddDays(-iDaysAgo).ToString("yyyy/MM/dd"));
+            using (bDcv2Running ? new Dcv2() : null)
+            {
+                PluginHost host = new PluginHost();
+                host.Start();
+                host.WaitUntilStored();
+                host.Finish();
+            }
+            return TestRegistry.Read(TestRegistry.BatteryKey, "ToastAICharger");
+        }
+
         public static void WaitFor(Func<bool> condition, string sWhat, int iSeconds = 20)
         {
             Stopwatch watch = Stopwatch.StartNew();

@@ -121,16 +121,7 @@ namespace Tests
         [Fact]
         public void AnAIChargingPeriodThatRanOutShowsTheToast()
         {
-            TestRegistry.Write(TestRegistry.BatteryKey, "BatteryMode", 3);
-            TestRegistry.Write(TestRegistry.BatteryKey, "AIChargerEnableDate", DateTime.Today.AddDays(-20).ToString("yyyy/MM/dd"));
-            using (new Dcv2())
-            {
-                PluginHost host = new PluginHost();
-                host.Start();
-                host.WaitUntilStored();
-                host.Finish();
-            }
-            Assert.Equal("show_toast", TestRegistry.Read(TestRegistry.BatteryKey, "ToastAICharger"));
+            Assert.Equal("show_toast", PluginHost.ToastAfterAIPeriod(3, 20, true));
         }
 
         [Fact]

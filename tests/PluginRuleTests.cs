@@ -66,16 +66,7 @@ namespace Tests
         [InlineData(3, 20, false)]
         public void NoToastBeforeThePeriodEndsOutsideAIModeOrWithoutDCv2(int iBatteryMode, int iDaysAgo, bool bDcv2Running)
         {
-            TestRegistry.Write(TestRegistry.BatteryKey, "BatteryMode", iBatteryMode);
-            TestRegistry.Write(TestRegistry.BatteryKey, "AIChargerEnableDate", DateTime.Today.AddDays(-iDaysAgo).ToString("yyyy/MM/dd"));
-            using (bDcv2Running ? new Dcv2() : null)
-            {
-                PluginHost host = new PluginHost();
-                host.Start();
-                host.WaitUntilStored();
-                host.Finish();
-            }
-            Assert.Equal("waiting", TestRegistry.Read(TestRegistry.BatteryKey, "ToastAICharger"));
+            Assert.Equal("waiting", PluginHost.ToastAfterAIPeriod(iBatteryMode, iDaysAgo, bDcv2Running));
         }
 
         [Fact]
