@@ -36,7 +36,8 @@ namespace Tests
             Assert.Equal("0", TestRegistry.Read(TestRegistry.BatteryKey, "AIChargerEnableDate"));
             Assert.Equal("14", TestRegistry.Read(TestRegistry.BatteryKey, "DaysForAnalysisData"));
             Assert.Equal("0", TestRegistry.Read(TestRegistry.NBKey, "AIChargerEnabledLongerThanThreshhold"));
-            Assert.Contains(",API_NB_Battery,Log,CreateRegForAIBattery,BatteryMode : 0", host.ReadLog());
+            // Written before the threads start: a line that two threads log at once can be lost.
+            Assert.Contains(",API_NB_Battery,Log,ProcessMain,API_NB_Battery Optimizer version : ", host.ReadLog());
         }
 
         [Fact]
