@@ -3,9 +3,10 @@
  * isn't served for .NET Framework and doesn't run under Mono. A toast is shown on the console: its
  * texts, then each button's content and arguments. Lines of standard input answer it: a button's
  * arguments activate that button, an empty line clicks the toast body (arguments ""), and either
- * ends it. "dismiss" dismisses it and, as the platform keeps a dismissed toast in its notification
- * queue, the toast stays: a later line may still activate it, or dismiss it again, which ends it.
- * The end of input ends it with no further event.
+ * ends it. "dismiss" is the user's close button: it dismisses the toast (UserCanceled) and ends it.
+ * "timeout" lets the shown toast time out (TimedOut) and, as the platform keeps a timed-out toast
+ * in its notification queue, the toast stays: a later line may still activate it, or dismiss it
+ * there, which ends it. The end of input ends it with no further event.
  */
 using System;
 using System.Linq;
@@ -36,8 +37,16 @@ namespace Windows.UI.Notifications
         public string Arguments { get; internal set; }
     }
 
+    public enum ToastDismissalReason
+    {
+        UserCanceled,
+        ApplicationHidden,
+        TimedOut
+    }
+
     public class ToastDismissedEventArgs
     {
+        public ToastDismissalReason Reason { get; internal set; }
     }
 
     public class ToastNotification
@@ -57,9 +66,9 @@ namespace Windows.UI.Notifications
             Activated?.Invoke(this, new ToastActivatedEventArgs { Arguments = sArguments });
         }
 
-        internal void Dismiss()
+        internal void Dismiss(ToastDismissalReason reason)
         {
-            Dismissed?.Invoke(this, new ToastDismissedEventArgs());
+            Dismissed?.Invoke(this, new ToastDismissedEventArgs { Reason = reason });
         }
     }
 
@@ -92,7 +101,7 @@ namespace Windows.UI.Notifications
             {
                 Console.WriteLine("  [" + action.GetAttribute("content") + "] -> " + action.GetAttribute("arguments"));
             }
-            Console.WriteLine("Answer with a button's arguments, an empty line for the toast body, or dismiss:");
+            Console.WriteLine("Answer with a button's arguments, an empty line for the toast body, dismiss or timeout:");
             bool bQueued = false;
             while (true)
             {
@@ -103,11 +112,12 @@ namespace Windows.UI.Notifications
                 }
                 if (sLine.Trim() == "dismiss")
                 {
-                    notification.Dismiss();
-                    if (bQueued)
-                    {
-                        return;
-                    }
+                    notification.Dismiss(ToastDismissalReason.UserCanceled);
+                    return;
+                }
+                if (sLine.Trim() == "timeout" && !bQueued)
+                {
+                    notification.Dismiss(ToastDismissalReason.TimedOut);
                     bQueued = true;
                     continue;
                 }

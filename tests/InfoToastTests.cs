@@ -1,7 +1,8 @@
 /*
  * InfoToast's jobs, through Toast as its Main calls it, in this process: the toast stand-in reads
  * the answers from standard input and prints the toast. Platform 4's key is used, which no plug-in
- * test's host writes, since Toast leaves its registry keys open and Mono then keeps its own copy.
+ * test's host writes, since the pipe client's stand-in leaves the keys that Toast writes open, and
+ * Mono then keeps its own copy.
  */
 using System;
 using System.Collections.Generic;
@@ -92,9 +93,13 @@ namespace Tests
         }
 
         [Fact]
-        public void SuggestionClosesOnItsSecondDismissalAndGotItOnItsFirst()
+        public void SuggestionClosesWhenDismissedOrOnItsSecondDismissalAfterATimeOutAndGotItOnItsFirst()
         {
-            Answers answers = new Answers("dismiss", "dismiss");
+            Show(Toast.BatteryModeNumber.Balanced, new Answers("dismiss"));
+            Assert.Equal("close_toast", TestRegistry.Read(ToastKey, "ToastAICharger"));
+
+            TestRegistry.Write(ToastKey, "ToastAICharger", "waiting");
+            Answers answers = new Answers("timeout", "dismiss");
             Show(Toast.BatteryModeNumber.Balanced, answers);
             Assert.Equal(new[] { "waiting", "waiting" }, answers.ValuesAsked);
             Assert.Equal("close_toast", TestRegistry.Read(ToastKey, "ToastAICharger"));
@@ -102,7 +107,8 @@ namespace Tests
             TestRegistry.Write(ToastKey, "ToastAICharger", "waiting");
             answers = new Answers("battery", "dismiss");
             Show(Toast.BatteryModeNumber.Battery, answers);
-            Assert.Equal(new[] { "waiting", "battery", "close_toast" }, answers.ValuesAsked);
+            Assert.Equal(new[] { "waiting", "battery" }, answers.ValuesAsked);
+            Assert.Equal("close_toast", TestRegistry.Read(ToastKey, "ToastAICharger"));
         }
 
         [Theory]

@@ -144,10 +144,10 @@ namespace InfoToast
         static string sActionNo = "";
         static string sActionGotit = "";
         /// <summary>
-        /// Counts dismissals of the suggestion toast: the first dismissal only sets it to true, and
-        /// each later one writes close_toast. Nothing in this class sets it back to false. After
-        /// one dismissal, every later suggestion toast in the same process writes close_toast on
-        /// its first dismissal.
+        /// Counts dismissals of the suggestion toast that leave it in the notification queue: the
+        /// first such dismissal only sets it to true, and each later one writes close_toast.
+        /// Nothing in this class sets it back to false. After one dismissal, every later suggestion
+        /// toast in the same process writes close_toast on its first dismissal.
         /// </summary>
         static bool bAIChargerToastInQueueBox = false;
 
@@ -712,16 +712,18 @@ namespace InfoToast
         }
 
         /// <summary>
-        /// Dismissal handler for the suggestion toast only. It does not look at e.Reason, so every
-        /// kind of dismissal takes the same counting path.
+        /// Dismissal handler for the suggestion toast only. The user's close button ends the
+        /// exchange at once; any other dismissal, such as a time-out, leaves the toast queued and
+        /// takes the counting path.
         /// </summary>
         private static void ToastAIChargerDismissed(ToastNotification sender, ToastDismissedEventArgs e)
         {
             try
             {
-                // Trace: the flag starts false, so the first dismissal only sets it to true and
-                // writes nothing; the next dismissal finds it true and writes close_toast.
-                if (bAIChargerToastInQueueBox)
+                // Trace: the flag starts false, so a first dismissal that is not the user's only
+                // sets it to true and writes nothing; the next dismissal finds it true and writes
+                // close_toast.
+                if (bAIChargerToastInQueueBox || e.Reason == ToastDismissalReason.UserCanceled)
                 {
                     NamedPipeClientLib.NativeNamedPipeClient.WriteRegistry(NamedPipeClientLib.NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sBatteryModeKeyName_LM[UI_Platform], "ToastAICharger", "close_toast");
                     WriteLog("InfoToast", "Log", "ToastAIChargerDismissed", "User click right-top cancel button. Change ToastAICharger to close_toast to close application");
@@ -833,16 +835,19 @@ namespace InfoToast
                         }
                         break;
                 }
-                if (rk != null)
+                using (rk)
                 {
-                    string[] ValueNameArray = rk.GetValueNames();
-                    // Enumerable.Contains with default string equality is case-sensitive, so
-                    // sValueName must match the stored spelling exactly.
-                    return ValueNameArray.Contains(sValueName);
-                }
-                else
-                {
-                    return false;
+                    if (rk != null)
+                    {
+                        string[] ValueNameArray = rk.GetValueNames();
+                        // Enumerable.Contains with default string equality is case-sensitive, so
+                        // sValueName must match the stored spelling exactly.
+                        return ValueNameArray.Contains(sValueName);
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
 
             }
@@ -876,16 +881,19 @@ namespace InfoToast
                         break;
                 }
 
-                if (rk != null)
+                using (rk)
                 {
-                    // ToString turns a DWORD into its decimal text, so a stored 1036 comes back as
-                    // "1036", which the language parser can read.
-                    sValue = rk.GetValue(sValueName).ToString();
+                    if (rk != null)
+                    {
+                        // ToString turns a DWORD into its decimal text, so a stored 1036 comes back
+                        // as "1036", which the language parser can read.
+                        sValue = rk.GetValue(sValueName).ToString();
 
-                }
-                else
-                {
-                    sValue = "";
+                    }
+                    else
+                    {
+                        sValue = "";
+                    }
                 }
             }
             catch (Exception ex)
