@@ -78,6 +78,10 @@ namespace API_Dynamic
         private ManagementEventWatcher Reg_AIChargerEnableDate_Watcher;
         private ManagementEventWatcher Reg_BatteryMode_Watcher;
         private ManagementEventWatcher Reg_AIChargerEnabledLongerThanThreshhold_Watcher;
+        /// <summary>
+        /// Started once by Process_Main, and stopped by StopWatcher with the three above.
+        /// </summary>
+        private ManagementEventWatcher Reg_ToastAICharger_Watcher;
 
         /// <summary>
         /// The three strings are cached registry text. An empty value makes CreateRegForAIBattery
@@ -91,6 +95,11 @@ namespace API_Dynamic
         /// launch the notifier and reset the value to 0.
         /// </summary>
         private int AIChargerEnabledLongerThanThreshhold = -1;
+        /// <summary>
+        /// Held by CheckAIChargerPeriod, so the timer thread and the threshold watcher's thread
+        /// don't both act on the same 1.
+        /// </summary>
+        private readonly object _checkAIChargerPeriodLock = new object();
 
         /// <summary>
         /// All imports come from one native library. Out strings are marshaled as BSTR into managed
@@ -163,8 +172,8 @@ namespace API_Dynamic
             public string Data { get; set; }
         }
         /// <summary>
-        /// Every record sent is appended here and never removed. Each send serialises the whole
-        /// list, so records from earlier sends in this instance go out again.
+        /// The records of the message being sent. Each send clears it before adding its record, so
+        /// a record goes out only in its own message.
         /// </summary>
         private List<CodeData> L_CodeData = new List<CodeData>();
         #region Process
@@ -429,8 +438,8 @@ namespace API_Dynamic
         }
 
         /// <summary>
-        /// Appends a record to L_CodeData, serialises the list to JSON, encodes it as ASCII and
-        /// puts a fixed eight-byte prefix in front. It sends the result with
+        /// Puts its record alone in L_CodeData, serialises the list to JSON, encodes it as ASCII
+        /// and puts a fixed eight-byte prefix in front. It sends the result with
         /// C_Client.SendData(9999, …). Only a one-byte reply of 0x01 clears StatisticalCount, and
         /// StatisticalDate is left as it was.
         /// </summary>
@@ -446,6 +455,7 @@ namespace API_Dynamic
                 codeData.Code = "7a";
                 codeData.Data = iCount.ToString();
 
+                L_CodeData.Clear();
                 L_CodeData.Add(codeData);
 
                 string result = C_JSON.JSONSerializer<List<CodeData>>(L_CodeData);
@@ -488,10 +498,10 @@ namespace API_Dynamic
                 codeData.Code = "P012";
                 codeData.Data = iCount.ToString();
 
+                // Cleared first, so the battery-mode record of this run is not sent again here.
+                L_CodeData.Clear();
                 L_CodeData.Add(codeData);
 
-                // Serialises the whole list, including any record already added by the
-                // battery-mode send in this run.
                 string result = C_JSON.JSONSerializer<List<CodeData>>(L_CodeData);
                 byte[] SendData = System.Text.Encoding.ASCII.GetBytes(result);
                 byte[] SendAll = { 0x05, 0x03, 0x01, 0x08, 0x00, 0x00, 0x08, 0x02 };
@@ -594,6 +604,8 @@ namespace API_Dynamic
                 else
                 {
                     writeLog("Load ssd lib failed");
+                    // Set before the retry, so a retry that loads the library records its method.
+                    ssdLibraryLoadMethod = SSDLibraryLoadMethod.NotLoad;
                     if (tryErrorTimes < 3)
                     {
                         tryErrorTimes++;
@@ -603,7 +615,6 @@ namespace API_Dynamic
                     {
                         tryErrorTimes = 0;
                     }
-                    ssdLibraryLoadMethod = SSDLibraryLoadMethod.NotLoad;
                 }
             }
             catch (Exception ex)
@@ -635,6 +646,7 @@ namespace API_Dynamic
                 else
                 {
                     writeLog("Load ssd lib failed");
+                    ssdLibraryLoadMethod = SSDLibraryLoadMethod.NotLoad;
                     if (tryErrorTimes < 3)
                     {
                         tryErrorTimes++;
@@ -644,7 +656,6 @@ namespace API_Dynamic
                     {
                         tryErrorTimes = 0;
                     }
-                    ssdLibraryLoadMethod = SSDLibraryLoadMethod.NotLoad;
                 }
             }
             catch (Exception ex)
@@ -765,10 +776,9 @@ namespace API_Dynamic
                 // acted on in the first pass.
                 CheckAIChargerPeriod();
 
-                // A predicate that is always false makes SpinUntil wait the full timeout: 28800 ×
-                // 1000 ms, or eight hours. DataCenter.Running is checked again only after this
-                // wait ends.
-                SpinWait.SpinUntil(() => false, (int)28800 * 1000);
+                // Waits eight hours (28800 × 1000 ms) before the next pass, or less if
+                // DataCenter.Running turns false meanwhile, which then ends the loop.
+                SpinWait.SpinUntil(() => !DataCenter.Running, (int)28800 * 1000);
             }
         }
 
@@ -891,7 +901,8 @@ namespace API_Dynamic
         /// Called from the timer thread and from the threshold watcher's WMI thread. When the value
         /// is 1 it writes "0" back, updates the field only if that write is confirmed, and launches
         /// the notifier. The "0" write fires the watcher again, which reads 0 and does nothing
-        /// more, so the notifier starts once for each time the value is set to 1.
+        /// more, so the notifier starts once for each time the value is set to 1, also when both
+        /// threads check it at once.
         /// </summary>
         private void CheckAIChargerPeriod()
         {
@@ -901,22 +912,26 @@ namespace API_Dynamic
 
 
 
-            if (AIChargerEnabledLongerThanThreshhold == 1)
+            // One thread at a time, so a 1 that one thread has reset is seen as 0 by the other.
+            lock (_checkAIChargerPeriodLock)
             {
-                writeLog("AIChargerEnabledLongerThanThreshhold==1, ExecuteTask \"ShowUI pelravel - bc:\" and set the value to '0'.");
-
-                PluginClass.WriteLog("API_NB_Battery", "Log", MethodBase.GetCurrentMethod().Name, "AIChargerEnabledLongerThanThreshhold == 1");
-
-                // CreateSubKey opens the existing key, so this overwrites the value and then
-                // checks that it exists.
-                if (CreateRegistry("LM", sXXXCenterNB, "AIChargerEnabledLongerThanThreshhold", "0", RegistryValueKind.String))
+                if (AIChargerEnabledLongerThanThreshhold == 1)
                 {
-                    AIChargerEnabledLongerThanThreshhold = 0;
-                }
+                    writeLog("AIChargerEnabledLongerThanThreshhold==1, ExecuteTask \"ShowUI pelravel - bc:\" and set the value to '0'.");
 
-                // The notifier is launched even if the reset write failed. In that case the field
-                // stays 1, and the next timer pass launches it again.
-                C_Task.ExecuteTask(DataCenter.PlatformInfo.Path_DC_Root + @"PELRAVEL.NotifyServer.exe", "ShowUI pelravel-bc:system_diagnosis", false, 0);
+                    PluginClass.WriteLog("API_NB_Battery", "Log", MethodBase.GetCurrentMethod().Name, "AIChargerEnabledLongerThanThreshhold == 1");
+
+                    // CreateSubKey opens the existing key, so this overwrites the value and then
+                    // checks that it exists.
+                    if (CreateRegistry("LM", sXXXCenterNB, "AIChargerEnabledLongerThanThreshhold", "0", RegistryValueKind.String))
+                    {
+                        AIChargerEnabledLongerThanThreshhold = 0;
+                    }
+
+                    // The notifier is launched even if the reset write failed. In that case the
+                    // field stays 1, and the next timer pass launches it again.
+                    C_Task.ExecuteTask(DataCenter.PlatformInfo.Path_DC_Root + @"PELRAVEL.NotifyServer.exe", "ShowUI pelravel-bc:system_diagnosis", false, 0);
+                }
             }
         }
 
@@ -977,9 +992,8 @@ namespace API_Dynamic
         }
 
         /// <summary>
-        /// Stops and disposes the three watchers held in fields, each in its own try block.
-        /// Clearing the fields lets later timer passes create fresh watchers. The ToastAICharger
-        /// watcher is only a local in MonitorRegistryToastAICharger, so it is not covered here.
+        /// Stops and disposes the four watchers held in fields, each in its own try block.
+        /// Clearing the fields lets later timer passes create fresh watchers of the first three.
         /// </summary>
         internal void StopWatcher()
         {
@@ -1020,6 +1034,20 @@ namespace API_Dynamic
                     Reg_AIChargerEnabledLongerThanThreshhold_Watcher.Stop();
                     Reg_AIChargerEnabledLongerThanThreshhold_Watcher.Dispose();
                     Reg_AIChargerEnabledLongerThanThreshhold_Watcher = null;
+                }
+                catch (Exception e)
+                {
+                    writeLog(e.Message);
+                }
+            }
+
+            if (Reg_ToastAICharger_Watcher != null)
+            {
+                try
+                {
+                    Reg_ToastAICharger_Watcher.Stop();
+                    Reg_ToastAICharger_Watcher.Dispose();
+                    Reg_ToastAICharger_Watcher = null;
                 }
                 catch (Exception e)
                 {
@@ -1698,17 +1726,17 @@ namespace API_Dynamic
 
         /// <summary>
         /// Watches ToastAICharger through a KeyPath built directly from sBatteryModeKeyName_LM,
-        /// unlike the other watchers. The watcher is kept only in a local variable, so StopWatcher
-        /// does not stop it, and a failure to start is only logged.
+        /// unlike the other watchers. The watcher is kept in a field, so StopWatcher stops it, and
+        /// a failure to start is only logged.
         /// </summary>
         private void MonitorRegistryToastAICharger()
         {
             try
             {
-                ManagementEventWatcher Reg_Watcher = new ManagementEventWatcher(
+                Reg_ToastAICharger_Watcher = new ManagementEventWatcher(
                     new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_LOCAL_MACHINE' AND KeyPath = '" + sBatteryModeKeyName_LM.Replace("\\", "\\\\") + "' AND ValueName = 'ToastAICharger'"));
-                Reg_Watcher.EventArrived += new EventArrivedEventHandler(Reg_ToastAICharger_Watcher_EventArrived);
-                Reg_Watcher.Start();
+                Reg_ToastAICharger_Watcher.EventArrived += new EventArrivedEventHandler(Reg_ToastAICharger_Watcher_EventArrived);
+                Reg_ToastAICharger_Watcher.Start();
             }
             catch(Exception e)
             {

@@ -71,8 +71,8 @@ namespace API_Dynamic
         }
 
 		/// <summary>
-		/// On the WMI path only Data[0] is kept, and only when Flag is 1. On the pipe path,
-		/// whatever ReadMemory returns is stored regardless of its success flag.
+		/// On the WMI path only Data[0] is kept, and only when Flag is 1. On the pipe path, what
+		/// ReadMemory returns is kept only when it reports success.
 		/// </summary>
 		public uint ReadECBatteryMemory()
         {
@@ -91,7 +91,12 @@ namespace API_Dynamic
             }
             else
             {
-                ECBatteryMemory = NativeNamedPipeClient.ReadMemory(0xFC0008EF, out isReadMemorySuccess);
+                var readMemory = NativeNamedPipeClient.ReadMemory(0xFC0008EF, out isReadMemorySuccess);
+
+                if (isReadMemorySuccess)
+                {
+                    ECBatteryMemory = readMemory;
+                }
             }
             return ECBatteryMemory;
             
