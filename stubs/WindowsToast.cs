@@ -40,7 +40,6 @@ namespace Windows.UI.Notifications
     public enum ToastDismissalReason
     {
         UserCanceled,
-        ApplicationHidden,
         TimedOut
     }
 
