@@ -47,7 +47,7 @@ namespace API_Dynamic
         /// Key that holds AIChargerEnabledLongerThanThreshhold for reads and writes. Its watcher
         /// watches Path_Reg_Root + "\\NB", so the same pairing rule as above applies.
         /// </summary>
-        public static string sXXXCenterNB = @"SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\NB";
+        public static string sCenterNBKeyName_LM = @"SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\NB";
 
         /// <summary>
         /// Static retry counter shared by loadSSDLib and loadSSDLibStordiag. It goes back to 0 on
@@ -740,16 +740,16 @@ namespace API_Dynamic
                     // but the field stays -1, so the next pass reads it back.
                     if (AIChargerEnabledLongerThanThreshhold < 0)
                     {
-                        if (RegistryExisted("LM", sXXXCenterNB, "AIChargerEnabledLongerThanThreshhold"))
+                        if (RegistryExisted("LM", sCenterNBKeyName_LM, "AIChargerEnabledLongerThanThreshhold"))
                         {
-                            string v = ReadRegistry("LM", sXXXCenterNB, "AIChargerEnabledLongerThanThreshhold");
+                            string v = ReadRegistry("LM", sCenterNBKeyName_LM, "AIChargerEnabledLongerThanThreshhold");
                             // Text that is not a number counts as 0, which never triggers the
                             // notifier.
                             AIChargerEnabledLongerThanThreshhold = Int32.TryParse(v, out int num) ? num : 0;
                         }
                         else
                         {
-                            CreateRegistry("LM", sXXXCenterNB, "AIChargerEnabledLongerThanThreshhold", "0", RegistryValueKind.String);
+                            CreateRegistry("LM", sCenterNBKeyName_LM, "AIChargerEnabledLongerThanThreshhold", "0", RegistryValueKind.String);
                         }
                     }
 
@@ -923,7 +923,7 @@ namespace API_Dynamic
 
                     // CreateSubKey opens the existing key, so this overwrites the value and then
                     // checks that it exists.
-                    if (CreateRegistry("LM", sXXXCenterNB, "AIChargerEnabledLongerThanThreshhold", "0", RegistryValueKind.String))
+                    if (CreateRegistry("LM", sCenterNBKeyName_LM, "AIChargerEnabledLongerThanThreshhold", "0", RegistryValueKind.String))
                     {
                         AIChargerEnabledLongerThanThreshhold = 0;
                     }
@@ -979,7 +979,7 @@ namespace API_Dynamic
         private void Reg_AIChargerEnabledLongerThanThreshhold_EventWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
             PluginClass.WriteLog("API_NB_Battery", "Log", MethodBase.GetCurrentMethod().Name, "Reg_AIChargerEnabledLongerThanThreshhold_EventWatcher_EventArrived enter");
-            string v = ReadRegistry("LM", sXXXCenterNB, "AIChargerEnabledLongerThanThreshhold");
+            string v = ReadRegistry("LM", sCenterNBKeyName_LM, "AIChargerEnabledLongerThanThreshhold");
             AIChargerEnabledLongerThanThreshhold = Int32.TryParse(v, out int num) ? num : 0;
 
             writeLog($"Reg_AIChargerEnabledLongerThanThreshhold_Watcher triggered, AIChargerEnabledLongerThanThreshhold={AIChargerEnabledLongerThanThreshhold}");
