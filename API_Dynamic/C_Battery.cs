@@ -146,7 +146,7 @@ namespace API_Dynamic
         /// at least 15.
         /// </summary>
         [DllImport(".\\API_SSD Doctor.dll")]
-        public static extern void GetHealthyStatus([MarshalAs(UnmanagedType.BStr)] out string healystatus);
+        public static extern void GetHealthyStatus([MarshalAs(UnmanagedType.BStr)] out string healthyStatus);
 
         [DllImport(".\\API_SSD Doctor.dll")]
         public static extern void GetInterface([MarshalAs(UnmanagedType.BStr)] out string _interface);
@@ -1334,17 +1334,17 @@ namespace API_Dynamic
         {
             string sRoot = "LM";
             string sKeyName = sBatteryModeKeyName_LM;
-            string sValueName2 = "AIChargerEnableDate";
+            string sValueName = "AIChargerEnableDate";
 
             try
             {
-                if (RegistryExisted(sRoot, sKeyName, sValueName2))
+                if (RegistryExisted(sRoot, sKeyName, sValueName))
                 {
-                    string sAIChargerEnablelDate = ReadRegistry(sRoot, sKeyName, sValueName2);
+                    string sAIChargerEnableDate = ReadRegistry(sRoot, sKeyName, sValueName);
                     DateTime dtCurrent;
                     DateTime dtNow = DateTime.Now;
 
-                    if (DateTime.TryParse(sAIChargerEnablelDate, out dtCurrent))
+                    if (DateTime.TryParse(sAIChargerEnableDate, out dtCurrent))
                     {
                         int iDays = GetDaysForAnalysisData();
 

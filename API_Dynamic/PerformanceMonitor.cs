@@ -313,7 +313,7 @@ namespace API_Dynamic
 
                 processStartInfo.FileName = sPath;
 
-                processStartInfo.Arguments = ReadUILCIDToRegistry().ToString();
+                processStartInfo.Arguments = ReadUILCIDFromRegistry().ToString();
                 writeLog("processStartInfo.Arguments : " + processStartInfo.Arguments);
 
                 NativeNamedPipeClient.RunExecutableByService(processStartInfo, out processID, out isSuccessfully);
@@ -329,7 +329,7 @@ namespace API_Dynamic
         /// makes Convert throw, and the catch returns 1033 without writing. A successful read of a
         /// null string gives 0, since Convert.ToInt32 returns 0 for null.
         /// </summary>
-        private int ReadUILCIDToRegistry()
+        private int ReadUILCIDFromRegistry()
         {
             try
             {
