@@ -778,7 +778,7 @@ namespace API_Dynamic
 
                 // Waits eight hours (28800 × 1000 ms) before the next pass, or less if
                 // DataCenter.Running turns false meanwhile, which then ends the loop.
-                SpinWait.SpinUntil(() => !DataCenter.Running, (int)28800 * 1000);
+                SpinWait.SpinUntil(() => !DataCenter.Running, 28800 * 1000);
             }
         }
 
@@ -1640,8 +1640,7 @@ namespace API_Dynamic
         {
             try
             {
-                int processCountReturn = Process.GetProcessesByName("DCv2").Length == 0 ? 0 : 1;
-                return processCountReturn != 0;
+                return Process.GetProcessesByName("DCv2").Length != 0;
             }
             catch (Exception)
             {

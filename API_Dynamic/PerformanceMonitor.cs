@@ -81,7 +81,7 @@ namespace API_Dynamic
             {
                 WmiAcpiLib2.InvokeResults output = _wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Get_Data, 0xD7, new byte[1] { 0x00 });
 
-                isReadMemorySuccess = (output.Flag == 1) ? true : false;
+                isReadMemorySuccess = output.Flag == 1;
 
                 if (isReadMemorySuccess)
                 {
@@ -132,7 +132,7 @@ namespace API_Dynamic
 
             WmiAcpiLib2.InvokeResults output = _wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Get_Data, 0xD7, new byte[1] { 0x00 });
 
-            var isReadMemorySuccess = (output.Flag == 1) ? true : false;
+            var isReadMemorySuccess = output.Flag == 1;
 
             bool isWriteMemorySuccess = false;
 
@@ -168,7 +168,7 @@ namespace API_Dynamic
                         // they would carry into bit 7.
                         writeData[0] = (byte)(readMemory - origBatteryLifePercent + 100);
 
-                        isWriteMemorySuccess = (_wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Set_Data, 0xD7, writeData).Flag == 1) ? true : false;
+                        isWriteMemorySuccess = _wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Set_Data, 0xD7, writeData).Flag == 1;
 
                         writeLog("100% end - set_data : " + isWriteMemorySuccess.ToString());
                         break;
@@ -181,7 +181,7 @@ namespace API_Dynamic
 
                         writeData[0] = (byte)(readMemory - origBatteryLifePercent + 80);
 
-                        isWriteMemorySuccess = (_wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Set_Data, 0xD7, writeData).Flag == 1) ? true : false;
+                        isWriteMemorySuccess = _wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Set_Data, 0xD7, writeData).Flag == 1;
 
                         writeLog("80% end - set_data : " + isWriteMemorySuccess.ToString());
                         break;
@@ -194,7 +194,7 @@ namespace API_Dynamic
 
                         writeData[0] =  (byte)(readMemory - origBatteryLifePercent + 60);
 
-                        isWriteMemorySuccess = (_wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Set_Data, 0xD7, writeData).Flag == 1) ? true : false;
+                        isWriteMemorySuccess = _wmiAcpiLib.InvokeWmiMethod(WmiAcpiLib2.Methods.Set_Data, 0xD7, writeData).Flag == 1;
 
                         writeLog("60% end - set_data : " + isWriteMemorySuccess.ToString());
 

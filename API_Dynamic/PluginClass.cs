@@ -121,9 +121,7 @@ namespace API_Dynamic
 
                             // Encoded as UTF-8 although the command was read as ASCII, so
                             // non-ASCII text in the data reaches the caller intact.
-                            var outBytes = ASCIIEncoding.UTF8.GetBytes(sCurrentMonitoringData);
-
-                            return outBytes;
+                            return Encoding.UTF8.GetBytes(sCurrentMonitoringData);
                             #endregion
                         }
                     case "ReadECBatteryMemory":
@@ -194,7 +192,7 @@ namespace API_Dynamic
                                 // message leaves a 5-byte body such as "1.2.3", read as UTF-8.
                                 byte[] recData = new byte[SourceData.Length - 8];
                                 Array.Copy(SourceData, 8, recData, 0, (SourceData.Length - 8));
-                                Version.Parse(ASCIIEncoding.UTF8.GetString(recData));
+                                Version.Parse(Encoding.UTF8.GetString(recData));
 
                             }
                         }
