@@ -1184,7 +1184,6 @@ namespace API_Dynamic
         /// </summary>
         private bool WriteRegistry(string sRoot, string sKeyName, string sValueName, string sNewValue, RegistryValueKind valueKind = RegistryValueKind.String)
         {
-            string sValue = sNewValue;
             bool bSuccess = false;
 
             try
@@ -1212,11 +1211,11 @@ namespace API_Dynamic
 
                 if (key != null)
                 {
-                    key.SetValue(sValueName, sValue, valueKind);
+                    key.SetValue(sValueName, sNewValue, valueKind);
 
                     // Example: writing "waiting" and reading back "waiting" succeeds. A value that
                     // a later writer changed in between would make this return false.
-                    if (key.GetValue(sValueName).ToString().ToUpper() == sValue.ToUpper())
+                    if (key.GetValue(sValueName).ToString().ToUpper() == sNewValue.ToUpper())
                     {
                         bSuccess = true;
                     }
