@@ -720,7 +720,7 @@ namespace InfoToast
         {
             try
             {
-                // Trace: the flag starts false, so a first dismissal that is not the user's only
+                // The flag starts false, so a first dismissal that is not the user's only
                 // sets it to true and writes nothing; the next dismissal finds it true and writes
                 // close_toast.
                 if (bAIChargerToastInQueueBox || e.Reason == ToastDismissalReason.UserCanceled)
@@ -765,7 +765,6 @@ namespace InfoToast
         /// </summary>
         private static bool WriteRegistry(string sRoot, string sKeyName, string sValueName, string sNewValue, RegistryValueKind valueKind = RegistryValueKind.String)
         {
-            string sValue = sNewValue;
             bool bRet = false;
             try
             {
@@ -787,10 +786,10 @@ namespace InfoToast
                 if (rk != null)
                 {
                     // Uses the given kind, which defaults to String, for the stored value.
-                    rk.SetValue(sValueName, sValue, valueKind);
+                    rk.SetValue(sValueName, sNewValue, valueKind);
                     // The check compares ToString of whatever GetValue returns, so for a
                     // non-string kind it compares that text form against the input text.
-                    if (rk.GetValue(sValueName).ToString().ToUpper() == sValue.ToUpper())
+                    if (rk.GetValue(sValueName).ToString().ToUpper() == sNewValue.ToUpper())
                         bRet = true;
                     else
                         bRet = false;
@@ -831,7 +830,7 @@ namespace InfoToast
                         RegistryKey rkHKCU = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
                         if (Environment.Is64BitOperatingSystem)
                         {
-                            rk = rkHKCU.OpenSubKey(@sKeyName);
+                            rk = rkHKCU.OpenSubKey(sKeyName);
                         }
                         break;
                 }
@@ -839,10 +838,9 @@ namespace InfoToast
                 {
                     if (rk != null)
                     {
-                        string[] ValueNameArray = rk.GetValueNames();
                         // Enumerable.Contains with default string equality is case-sensitive, so
                         // sValueName must match the stored spelling exactly.
-                        return ValueNameArray.Contains(sValueName);
+                        return rk.GetValueNames().Contains(sValueName);
                     }
                     else
                     {
