@@ -6,7 +6,9 @@
  * Mono keeps HKLM in files, one values.xml a key under MONO_REGISTRY_PATH, and a process keeps its
  * own copy of a key while any handle on it is open, so a write by another process would not be
  * seen. The watcher therefore also reads the key's file, and copies each value that another
- * process changed there into this process's registry. Mono drops its copy of a key for every
+ * process changed there into this process's registry. The watchers on one key share what they last
+ * read from its file, so such a change is copied once: a watcher that copied it after this process
+ * had changed the value again would put the old value back. Mono drops its copy of a key for every
  * handle on it when one of them is closed, which breaks the handles other threads still use, so
  * the watcher's handle is never closed.
  */
@@ -41,6 +43,9 @@ namespace System.Management
     {
         public event EventArrivedEventHandler EventArrived;
 
+        // What each key's file held when a watcher last read it, by the file's path.
+        private static readonly Dictionary<string, Dictionary<string, XmlElement>> _lastStoredByFile = new Dictionary<string, Dictionary<string, XmlElement>>();
+
         private readonly string _keyPath;
         private readonly string _valueName;
         private readonly string _storeFile;
@@ -63,13 +68,19 @@ namespace System.Management
             RegistryKey key = Registry.LocalMachine.CreateSubKey(_keyPath);
             _running = true;
             string sLast = key.GetValue(_valueName)?.ToString();
-            Dictionary<string, XmlElement> lastStored = ReadStoredValues() ?? new Dictionary<string, XmlElement>();
+            lock (_lastStoredByFile)
+            {
+                if (!_lastStoredByFile.ContainsKey(_storeFile))
+                {
+                    _lastStoredByFile[_storeFile] = ReadStoredValues() ?? new Dictionary<string, XmlElement>();
+                }
+            }
             new Thread(() =>
             {
                 while (_running)
                 {
                     Thread.Sleep(200);
-                    lastStored = ImportStoredChanges(key, lastStored);
+                    ImportStoredChanges(key);
                     string sNow = key.GetValue(_valueName)?.ToString();
                     if (_running && sNow != sLast)
                     {
@@ -109,35 +120,39 @@ namespace System.Management
         }
 
         /// <summary>
-        /// Copies each string or DWord value whose stored text changed since lastStored, and
-        /// differs from this process's, into this process's registry; a change that this process
-        /// stored itself is already there. Returns what is stored now.
+        /// Copies each string or DWord value whose stored text changed since a watcher on the key
+        /// last read its file, and differs from this process's, into this process's registry; a
+        /// change that this process stored itself is already there.
         /// </summary>
-        private Dictionary<string, XmlElement> ImportStoredChanges(RegistryKey key, Dictionary<string, XmlElement> lastStored)
+        private void ImportStoredChanges(RegistryKey key)
         {
-            Dictionary<string, XmlElement> stored = ReadStoredValues();
-            if (stored == null)
+            lock (_lastStoredByFile)
             {
-                return lastStored;
-            }
-            foreach (XmlElement value in stored.Values)
-            {
-                string sName = value.GetAttribute("name");
-                if ((lastStored.TryGetValue(sName, out XmlElement last) && last.InnerText == value.InnerText) || key.GetValue(sName)?.ToString() == value.InnerText)
+                Dictionary<string, XmlElement> stored = ReadStoredValues();
+                if (stored == null)
                 {
-                    continue;
+                    return;
                 }
-                if (value.GetAttribute("type") == "int")
+                Dictionary<string, XmlElement> lastStored = _lastStoredByFile[_storeFile];
+                foreach (XmlElement value in stored.Values)
                 {
-                    key.SetValue(sName, Int32.Parse(value.InnerText), RegistryValueKind.DWord);
+                    string sName = value.GetAttribute("name");
+                    if ((lastStored.TryGetValue(sName, out XmlElement last) && last.InnerText == value.InnerText) || key.GetValue(sName)?.ToString() == value.InnerText)
+                    {
+                        continue;
+                    }
+                    if (value.GetAttribute("type") == "int")
+                    {
+                        key.SetValue(sName, Int32.Parse(value.InnerText), RegistryValueKind.DWord);
+                    }
+                    else if (value.GetAttribute("type") == "string")
+                    {
+                        key.SetValue(sName, value.InnerText, RegistryValueKind.String);
+                    }
                 }
-                else if (value.GetAttribute("type") == "string")
-                {
-                    key.SetValue(sName, value.InnerText, RegistryValueKind.String);
-                }
-            }
 
-            return stored;
+                _lastStoredByFile[_storeFile] = stored;
+            }
         }
     }
 }
